@@ -24,7 +24,7 @@ namespace EftUpdateAgent.BaseUtils
                 foreach (PropertyInfo property in template.GetType().GetProperties())
                 {
                     XmlElement child = node[property.Name];
-                    if (child != null && property.CanWrite)
+                    if (child != null)
                     {
                         property.SetValue(item, child.InnerText, null);
                     }
