@@ -50,6 +50,7 @@ namespace EftUpdateAgent
         public void Save(string file)
         {
             byte[] path = Encoding.Default.GetBytes(_path + "\0");
+            int localBasePathOffset = LinkInfoHeaderSize + VolumeIDSize;
             using (BinaryWriter writer = new BinaryWriter(File.Create(file)))
             {
                 // ShellLinkHeader：大小、CLSID、LinkFlags，属性/时间/大小/图标为 0，ShowCommand 为 SW_SHOWNORMAL，热键与保留字段为 0
@@ -60,13 +61,13 @@ namespace EftUpdateAgent
                 writer.Write(1);
                 writer.Write(new byte[12]);
                 // LinkInfo：VolumeID、LocalBasePath 与空的 CommonPathSuffix
-                writer.Write(LinkInfoHeaderSize + VolumeIDSize + path.Length + 1);
+                writer.Write(localBasePathOffset + path.Length + 1);
                 writer.Write(LinkInfoHeaderSize);
                 writer.Write(1);
                 writer.Write(LinkInfoHeaderSize);
-                writer.Write(LinkInfoHeaderSize + VolumeIDSize);
+                writer.Write(localBasePathOffset);
                 writer.Write(0);
-                writer.Write(LinkInfoHeaderSize + VolumeIDSize + path.Length);
+                writer.Write(localBasePathOffset + path.Length);
                 writer.Write(VolumeIDSize);
                 writer.Write(3);
                 writer.Write(0);

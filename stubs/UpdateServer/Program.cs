@@ -89,20 +89,18 @@ namespace EftUpdateAgent.Stubs
             using (MD5 md5 = MD5.Create())
             using (Stream stream = File.OpenRead(file))
             {
-                if (Path.GetExtension(file).ToLower() != ".zip")
+                Stream content = stream;
+                if (Path.GetExtension(file).ToLower() == ".zip")
                 {
-                    return string.Concat(md5.ComputeHash(stream).Select(b => b.ToString("x2")));
+                    ZipArchiveEntry entry = new ZipArchive(stream).Entries.FirstOrDefault(e => e.FullName == e.Name
+                        && Path.GetFileNameWithoutExtension(e.Name).ToLower() == Path.GetFileNameWithoutExtension(file).ToLower());
+                    if (entry == null)
+                    {
+                        return string.Empty;
+                    }
+                    content = entry.Open();
                 }
-                ZipArchiveEntry entry = new ZipArchive(stream).Entries.FirstOrDefault(e => e.FullName == e.Name
-                    && Path.GetFileNameWithoutExtension(e.Name).ToLower() == Path.GetFileNameWithoutExtension(file).ToLower());
-                if (entry == null)
-                {
-                    return string.Empty;
-                }
-                using (Stream content = entry.Open())
-                {
-                    return string.Concat(md5.ComputeHash(content).Select(b => b.ToString("x2")));
-                }
+                return string.Concat(md5.ComputeHash(content).Select(b => b.ToString("x2")));
             }
         }
     }
