@@ -180,6 +180,12 @@ namespace EftUpdateAgent
                         _bkWorker.ReportProgress(99,new DownloadStatus( 100, "更新出现错误"));
                         throw new Exception( "未能连接到软件相关文件，请检查网络是否存在问题。");
                     }
+                    string downloadedFile = IsZipFile(file) ? FindSameNameFile(_downloadDir, etaxFile.File_name) : file;
+                    if (!string.IsNullOrEmpty(etaxFile.File_md5code) && (!File.Exists(downloadedFile) || GetMD5HashFromFile(downloadedFile) != etaxFile.File_md5code))
+                    {
+                        _bkWorker.ReportProgress(99, new DownloadStatus(100, "更新出现错误"));
+                        throw new Exception(CFileOper.GetResValueByName<string>("SoftWareChineseName") + "：" + etaxFile.File_name + "\n" + downloadedFile + "\n不是最新文件或相关文件已被外部程序修改，请重新下载安装。");
+                    }
                     if (_runModel == RunModels.Internal)
                     {
                         Thread.Sleep(30);
@@ -199,11 +205,6 @@ namespace EftUpdateAgent
                 if (_setupType == SetupTypes.Setup)
                 {
                     SetupController.CreateShortcut();
-                }
-                if (_downloadFiles.Count > 0)
-                {
-                    SaveServerInfoToConfig();
-                    SaveInstallLog(_targetDir);
                 }
 
                 string localFileMd5Code = string.Empty;
@@ -230,6 +231,11 @@ namespace EftUpdateAgent
                             throw new Exception(CFileOper.GetResValueByName<string>("SoftWareChineseName") + "：" + etaxFile.File_name + "\n" + md5File + "(" + localFileMd5Code + ")\n不是最新文件或相关文件已被外部程序修改，请重新下载安装。");
                         }
                     }
+                }
+                if (_downloadFiles.Count > 0)
+                {
+                    SaveServerInfoToConfig();
+                    SaveInstallLog(_targetDir);
                 }
                 if (_setupType == SetupTypes.Setup)
                 {
@@ -538,6 +544,7 @@ namespace EftUpdateAgent
             string serverUrl = HttpUtil.DEFAULT_SERVER;
             Host_Info defaultServer = new Host_Info();
             defaultServer.Host_address = HttpUtil.DEFAULT_SERVER;
+            _etaxServer.RemoveAll(server => server.Host_address == defaultServer.Host_address);
             _etaxServer.Insert(0, defaultServer);
 
             foreach (Host_Info etaxServer in _etaxServer)

@@ -159,6 +159,10 @@ namespace EftUpdateAgent.Tests
             Assert.Empty(RunInProcess("update", "internal", _install));
             File.AppendAllText(Path.Combine(_install, "data.txt"), " changed");
             Assert.Contains("不是最新文件", RunInProcess("update", "internal", _install).Single());
+            File.WriteAllText(Path.Combine(_served, "data.txt#"), "its URI ends at '#', so its download is data.txt");
+            Assert.Contains("不是最新文件", RunInProcess("update", "internal", _install).Single());
+            Assert.False(File.Exists(Path.Combine(_install, "data.txt#")));
+            File.Delete(Path.Combine(_served, "data.txt#"));
 
             File.WriteAllText(Path.Combine(_served, "gone#.txt"), "no file server has it");
             Assert.Equal(new[] { "未能连接到软件相关文件，请检查网络是否存在问题。" }, RunInProcess("update", "internal", _install));
