@@ -468,7 +468,7 @@ namespace EftUpdateAgent
         {
             if (_downFileServer.Count > 1)
             {
-                _downFileServer.Sort(new ICPFileServerPriority());
+                _downFileServer.Sort(new FileServerPriorityComparer());
             }
             string sourceFile = string.Empty;
 
@@ -849,7 +849,7 @@ namespace EftUpdateAgent
         #endregion
     }
 
-    class ICPFileServerPriority : IComparer<Host_Info>
+    class FileServerPriorityComparer : IComparer<Host_Info>
     { 
         #region IComparer<Host_Info> Members
 
