@@ -155,7 +155,6 @@ namespace EftUpdateAgent
 
                 float current = 0.2f;
                 int processBar = 0;
-                bool bReturn = false;
 
                 if (_downloadFiles != null && _downloadFiles.Count > 2)
                 {
@@ -174,8 +173,7 @@ namespace EftUpdateAgent
                         throw new Exception("更新文件路径无效：" + etaxFile.File_name);
                     }
                     Directory.CreateDirectory(Path.GetDirectoryName(file));                   
-                    bReturn = RoundDownloadFile(etaxFile, file);
-                    if (!bReturn)
+                    if (!RoundDownloadFile(etaxFile, file))
                     {
                         _bkWorker.ReportProgress(99,new DownloadStatus( 100, "更新出现错误"));
                         throw new Exception( "未能连接到软件相关文件，请检查网络是否存在问题。");
@@ -263,11 +261,9 @@ namespace EftUpdateAgent
             string dirName = Path.Combine(rootDir, Path.GetDirectoryName(fileFullName));
             string fileName = Path.GetFileNameWithoutExtension(fileFullName);
             string[] files = Directory.GetFiles(dirName, fileName + ".*");
-            string temp = string.Empty;
             foreach (string file in files)
             {
-                temp = Path.GetFileNameWithoutExtension(file);
-                if (temp.ToLower() == fileName.ToLower())
+                if (Path.GetFileNameWithoutExtension(file).ToLower() == fileName.ToLower())
                 {
                     return file;
                 }
@@ -423,8 +419,6 @@ namespace EftUpdateAgent
         }
         private string GetUpdateSoftFileInfoPostData()
         {
-            string data = "";
-
             StringBuilder XMLStr = XmlMsgBuilder.getXmlHead("com.jalbeza.hlwdsj.application.zhglptUpdate.handler.UpdateHandler", "UpdateFileInfo", "");
             XMLStr.Append("<QueryPara>");
             XMLStr.Append("<FrameworkVersion>" + _compileEnvironment + "</FrameworkVersion>");
@@ -447,8 +441,7 @@ namespace EftUpdateAgent
             XMLStr.Append("<platform>gt3grsds</platform>");
             XMLStr.Append("</QueryPara>");
             XMLStr.Append("</ClientMsg>");
-            data = XMLStr.ToString();
-            return data;
+            return XMLStr.ToString();
         }
 
         #region "Private Method"
@@ -541,7 +534,6 @@ namespace EftUpdateAgent
         private CBaseResponseResult RoundPostData()
         {
             string srcString = GetUpdateSoftFileInfoPostData();
-            string serverUrl = HttpUtil.DEFAULT_SERVER;
             Host_Info defaultServer = new Host_Info();
             defaultServer.Host_address = HttpUtil.DEFAULT_SERVER;
             _etaxServer.RemoveAll(server => server.Host_address == defaultServer.Host_address);
@@ -556,7 +548,7 @@ namespace EftUpdateAgent
                     {
                         module = "platform";
                     }
-                    serverUrl = etaxServer.Host_address + "/" + module + "/ClientActionServlet";
+                    string serverUrl = etaxServer.Host_address + "/" + module + "/ClientActionServlet";
                     return HttpUtil.HttpPostResultBase(serverUrl, srcString, Encoding.UTF8);
                 }
                 catch {
@@ -595,13 +587,11 @@ namespace EftUpdateAgent
                     CompareVersion(_serverFiles);
 
                     List<Object> hostEntities = XmlValueReader.fetchObject(parserTool.getDoc(), new Host_Info(), "File_Host", "Host_Info");
-                    Host_Info hostInfo = new Host_Info();
                     foreach (Object hostInfoObject in hostEntities)
                     {
                         if (hostInfoObject is Host_Info)
                         {
-                            hostInfo = hostInfoObject as Host_Info;
-                            _downFileServer.Add(hostInfo);
+                            _downFileServer.Add(hostInfoObject as Host_Info);
                         }
                     }
                 }
